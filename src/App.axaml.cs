@@ -512,12 +512,7 @@ public partial class App : Application
 
     private void OnShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
     {
-        // Pollers and monitors are disposed before teardown so they stop posting tooltip and
-        // health updates while services are being killed; the orchestrator is disposed last
-        // because teardown still calls StopCoreServices on it.
-        _reporter?.Dispose();
-        _approvalPoller?.Dispose();
-        _agentHealthMonitor?.Dispose();
+        // The orchestrator is disposed last because teardown still calls StopCoreServices on it.
         // The status callback is a no-op here because by this point the shutdown popup may be
         // gone; if the Exit flow already tore down, this call returns at once.
         RunTeardownOnce(_ => { });
@@ -533,6 +528,13 @@ public partial class App : Application
         // sequencer on a worker thread or from ShutdownRequested on the UI thread; the second
         // caller returns without touching the services again.
         if (Interlocked.CompareExchange(ref _teardownDone, 1, 0) != 0) return;
+        // Pollers and monitors are disposed before teardown so they stop posting tooltip and
+        // health updates while services are being killed, and tray-offline reaches the gateway
+        // before it is stopped. The Exit flow reaches here without ShutdownRequested, which
+        // desktop.Shutdown does not raise.
+        _reporter?.Dispose();
+        _approvalPoller?.Dispose();
+        _agentHealthMonitor?.Dispose();
         ServiceTeardown.Run(IsDevMode(), onStatus,
             stopAgent: StopInstalledAgents,
             killMcpBridgeChildren: () => ServiceProcessKiller.KillMcpBridgeChildren(msg => Trace.WriteLine($"[TrayAgent] {msg}")),
