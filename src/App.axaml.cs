@@ -628,10 +628,11 @@ public partial class App : Application
         var screen = screens.Primary ?? screens.All.First();
         var workArea = screen.WorkingArea;
 
-        // WorkingArea is in physical pixels while Width and Height are in device-independent
-        // units, so the edge is divided by Scaling first; 16 is the margin from the corner.
+        // Position and WorkingArea are in physical pixels while Width and Height are in
+        // device-independent units, so the size and the 16 margin from the corner are multiplied
+        // by Scaling.
         popup.Position = new PixelPoint(
-            (int)(workArea.Right / screen.Scaling - popup.Width - 16),
-            (int)(workArea.Bottom / screen.Scaling - popup.Height - 16));
+            (int)(workArea.Right - (popup.Width + 16) * screen.Scaling),
+            (int)(workArea.Bottom - (popup.Height + 16) * screen.Scaling));
     }
 }

@@ -15,9 +15,6 @@ public partial class StartupStatusWindow : Window
         StatusText.Text = status;
     }
 
-    /// <summary>
-    /// Value 1 fills the bar only if the bar's Maximum is 1; the markup sets no range.
-    /// </summary>
     public void ShowSuccess()
     {
         StatusText.Text = "Ready";
