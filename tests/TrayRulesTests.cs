@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaNo.Bootstrap.Core.Agents;
@@ -186,6 +187,21 @@ public class TrayRulesTests
             Environment.SetEnvironmentVariable("PATH", path);
         }
     }
+
+    [Fact]
+    public Task The_status_window_opens_in_the_bottom_right_corner_on_a_scaled_screen() => Ui.Run(() =>
+    {
+        var window = new StartupStatusWindow();
+        var screen = window.Screens.Primary!;
+        // The headless screen is fixed at 100%; 200% is set on it as a HiDPI display reports it.
+        typeof(Avalonia.Platform.Screen).GetProperty(nameof(screen.Scaling))!.SetValue(screen, 2.0);
+        typeof(App).GetMethod("PositionPopupBottomRight", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [window]);
+
+        // Position and the working area are physical pixels: 320x100 plus the 16 margin, twice over.
+        var area = screen.WorkingArea;
+        Assert.Equal(new Avalonia.PixelPoint(area.Right - 672, area.Bottom - 232), window.Position);
+    });
 
     [Fact]
     public Task Ready_fills_the_startup_progress_bar_and_an_error_empties_it() => Ui.Run(() =>
