@@ -75,11 +75,7 @@ public static class ServiceProcessKiller
 
     private static string Run(string tool, params string[] arguments)
     {
-        var info = new ProcessStartInfo(tool) { UseShellExecute = false, RedirectStandardOutput = true };
-        foreach (var argument in arguments)
-        {
-            info.ArgumentList.Add(argument);
-        }
+        var info = new ProcessStartInfo(tool, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
 
         using var process = Process.Start(info)!;
         var output = process.StandardOutput.ReadToEnd();

@@ -239,11 +239,7 @@ public sealed class StartupOrchestrator : IDisposable
                 return $"{executableName} was not found beside the tray agent";
             }
 
-            var info = new ProcessStartInfo(path) { UseShellExecute = false };
-            foreach (var argument in arguments)
-            {
-                info.ArgumentList.Add(argument);
-            }
+            var info = new ProcessStartInfo(path, arguments) { UseShellExecute = false };
 
             try
             {

@@ -19,18 +19,15 @@ public sealed class CoreServices : IDisposable
 {
     public CoreServices()
     {
-        DataDir = Temp.Directory();
         Port = FreePort();
-        Orchestrator = new StartupOrchestrator(DataDir, Port);
-        Startup = Orchestrator.RunAsync().GetAwaiter().GetResult();
+        Orchestrator = new StartupOrchestrator(Temp.Directory(), Port);
+        Orchestrator.RunAsync().GetAwaiter().GetResult();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
         Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Orchestrator.AdminKey);
     }
 
-    public string DataDir { get; }
     public int Port { get; }
     public StartupOrchestrator Orchestrator { get; }
-    public StartupResult Startup { get; }
     public HttpClient Http { get; }
     public string AdminKey => Orchestrator.AdminKey!;
 

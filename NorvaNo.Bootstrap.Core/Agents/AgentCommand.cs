@@ -17,16 +17,12 @@ internal static class AgentCommand
     /// </summary>
     public static async Task RunAsync(string tool, Action<string>? log, params string[] arguments)
     {
-        var info = new ProcessStartInfo(tool)
+        var info = new ProcessStartInfo(tool, arguments)
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var argument in arguments)
-        {
-            info.ArgumentList.Add(argument);
-        }
 
         var output = new StringBuilder();
         void OnLine(object sender, DataReceivedEventArgs e)
