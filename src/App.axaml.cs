@@ -77,7 +77,7 @@ public partial class App : Application
                 _trayIcon.Icon = TrayIconHelper.CreateStatusIcon(Color.Parse("#71717A")); // muted/starting
             }
 
-            // GUI-46: on Linux detect whether a system-tray host (StatusNotifierWatcher) is
+            // On Linux detect whether a system-tray host (StatusNotifierWatcher) is
             // present. Without one the tray icon is hidden and the app falls back to a
             // dashboard-primary mode (the control app is the supervisor surface).
             if (OperatingSystem.IsLinux() && !new DBusTrayCapabilityProbe().IsTrayHostAvailable())
@@ -189,7 +189,7 @@ public partial class App : Application
     [RelayCommand]
     private void RestartAll() => BeginRestart(ServiceRestartAction.All);
 
-    // GUI-53: every restart surface (tray menu + popover buttons) funnels through here so we
+    // Every restart surface (tray menu + popover buttons) funnels through here so we
     // always re-enable the popover buttons in the finally block, even on a faulting restart.
     private void BeginRestart(ServiceRestartAction action)
     {
@@ -225,7 +225,7 @@ public partial class App : Application
         });
     }
 
-    // GUI-3: thin wrapper around ControlAppLauncher.Launch.
+    // Thin wrapper around ControlAppLauncher.Launch.
     private void LaunchControlApp(string? navigatePath = null) =>
         ControlAppLauncher.Launch(_adminKey, navigatePath);
 
@@ -325,7 +325,7 @@ public partial class App : Application
         var devPath = Path.Combine(current, "..", "..", "..", "..",
             "NorvaNo.Uninstaller", "bin", configuration, projectDir);
 
-        // GUI-37: prefer the canonical MacBundleLayout resolver; fall through to the dev
+        // Prefer the canonical MacBundleLayout resolver; fall through to the dev
         // path if it misses.
         var resolved = MacBundleLayout.ResolveComponentExecutable(current, "uninstall", exe);
         if (resolved is not null)
@@ -423,7 +423,7 @@ public partial class App : Application
             .Where(h => !h.IsHealthy)
             .ToList();
 
-        // GUI-52: surface startup-health verdict as a brief popup.
+        // Surface the startup-health verdict as a brief popup.
         Dispatcher.UIThread.Post(async () =>
         {
             if (unhealthyAgents.Count > 0)
@@ -448,7 +448,7 @@ public partial class App : Application
             _statusWindow?.Hide();
         });
 
-        // GUI-51: per-agent runtime-health monitor pushes health changes to ApplyAgentHealth.
+        // The per-agent runtime-health monitor pushes health changes to ApplyAgentHealth.
         _agentHealthMonitor = new AgentRuntimeHealthMonitor(_dataRoot);
         _agentHealthMonitor.HealthChanged += health => Dispatcher.UIThread.Post(
             () => ApplyAgentHealth(health));
@@ -457,9 +457,9 @@ public partial class App : Application
         // Load user settings
         var settings = UserSettings.Load(_dataRoot);
 
-        // GUI-52: when any agent fails boot, ALWAYS open the dashboard so the user can
+        // When any agent fails boot, ALWAYS open the dashboard so the user can
         // repair - overrides the StartMinimized preference.
-        // GUI-58: navigate straight to the failing agent's detail page.
+        // Navigate straight to the failing agent's detail page.
         if (unhealthyAgents.Count > 0)
         {
             var firstFailing = unhealthyAgents[0];
@@ -481,7 +481,7 @@ public partial class App : Application
     // Read on every tray tooltip update so the warning stays visible across approval changes.
     private string? _bootHealthWarning;
 
-    // Set when the DBus tray host is absent (GUI-46): the tray icon is hidden and the
+    // Set when the DBus tray host is absent: the tray icon is hidden and the
     // control app (supervisor surface) is always opened.
     private bool _controlAppPrimary;
     /// <summary>
@@ -544,7 +544,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// GUI-13/14: stop the runtimes of the installed agents.
+    /// Stops the runtimes of the installed agents.
     /// </summary>
     private void StopInstalledAgents()
     {
