@@ -207,14 +207,13 @@ public partial class App : Application
             {
                 // Any action other than the three named ones, including All, falls through to
                 // RestartAllAsync.
-                var task = action switch
+                await (action switch
                 {
                     ServiceRestartAction.Gateway    => _restartCoordinator.RestartGatewayAsync(),
                     ServiceRestartAction.Executor   => _restartCoordinator.RestartExecutorAsync(),
                     ServiceRestartAction.McpBridge  => _restartCoordinator.RestartMcpBridgeAsync(),
                     _                               => _restartCoordinator.RestartAllAsync(),
-                };
-                await task;
+                });
             }
             finally
             {

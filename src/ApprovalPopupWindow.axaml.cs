@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Avalonia;
@@ -179,7 +180,7 @@ public partial class ApprovalPopupWindow : Window
             foreach (var kv in approval.Arguments)
             {
                 if (argCount >= 3) break;
-                var line = new TextBlock
+                stack.Children.Add(new TextBlock
                 {
                     Text = $"{kv.Key}: {kv.Value}",
                     Foreground = TextSecondary,
@@ -187,8 +188,7 @@ public partial class ApprovalPopupWindow : Window
                     FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace"),
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     MaxLines = 1,
-                };
-                stack.Children.Add(line);
+                });
                 argCount++;
             }
         }
@@ -314,16 +314,16 @@ public partial class ApprovalPopupWindow : Window
     /// Returns an empty list, never null, when the JSON is missing, blank, invalid, a JSON null, or
     /// not an array of strings. Such a request then shows "(none)" under ARGUMENTS.
     /// </summary>
-    private static System.Collections.Generic.List<string> ParseArgs(string? argsJson)
+    private static List<string> ParseArgs(string? argsJson)
     {
-        if (string.IsNullOrWhiteSpace(argsJson)) return new System.Collections.Generic.List<string>();
+        if (string.IsNullOrWhiteSpace(argsJson)) return new List<string>();
         try
         {
-            return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<string>>(argsJson) ?? new System.Collections.Generic.List<string>();
+            return JsonSerializer.Deserialize<List<string>>(argsJson) ?? new List<string>();
         }
         catch
         {
-            return new System.Collections.Generic.List<string>();
+            return new List<string>();
         }
     }
 
@@ -355,7 +355,7 @@ public partial class ApprovalPopupWindow : Window
     {
         // If the request offers no tiers, the card offers "Run once" only. An empty tier list
         // shows no approve button, so Deny is then the only choice.
-        var tiers = approval.ExecGrantTiers ?? new System.Collections.Generic.List<string> { "once" };
+        var tiers = approval.ExecGrantTiers ?? new List<string> { "once" };
         if (tiers.Contains("once"))
         {
             var onceBtn = MakeFilledButton("Run once", ApproveBackground);

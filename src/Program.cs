@@ -13,7 +13,7 @@ internal static class Program
         // back to Launch gets the seeded environment.
         NorvaNo.Bootstrap.Core.Environment.OpenClawMcpBridgeConfig.TrySetInstallDirectoryHintFromProcess();
         SeedDotNetRootForChildProcesses();
-        NorvaNo.Bootstrap.Core.Prerequisites.ManagedNodeEnvironment.SeedCurrentProcessPath((string?)null);
+        NorvaNo.Bootstrap.Core.Prerequisites.ManagedNodeEnvironment.SeedCurrentProcessPath(null);
 
         // `--data-dir <path>` mirrors the installed-launcher contract so the TrayAgent
         // resolves the same OpenClaw root as the launcher when running under a test root.

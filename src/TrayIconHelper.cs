@@ -8,7 +8,7 @@ namespace NorvaNo.TrayAgent;
 
 internal static class TrayIconHelper
 {
-    public static WindowIcon CreateStatusIcon(global::Avalonia.Media.Color dotColor)
+    public static WindowIcon CreateStatusIcon(Color dotColor)
     {
         var skDotColor = new SKColor(dotColor.R, dotColor.G, dotColor.B, dotColor.A);
         // Premultiplied RGBA on a 32x32 grid; every coordinate below is in these pixels.
