@@ -314,15 +314,15 @@ public partial class App : Application
             : "NorvaNo.Uninstaller";
 
         var current = AppContext.BaseDirectory;
-        // With a base directory like ".../bin/Release/net11.0/", projectDir is "net11.0" and
+        // With a base directory like ".../bin/Release/net10.0/", targetFramework is "net10.0" and
         // configuration is "Release", which the dev path reuses for the uninstaller's matching
         // output folder.
-        var projectDir = Path.GetFileName(current.TrimEnd(Path.DirectorySeparatorChar));
+        var targetFramework = Path.GetFileName(current.TrimEnd(Path.DirectorySeparatorChar));
         var configuration = Path.GetFileName(Path.GetDirectoryName(current.TrimEnd(Path.DirectorySeparatorChar)))!;
 
         // Dev fallback: the uninstaller's build output beside the agent's bin directory.
         var devPath = Path.Combine(current, "..", "..", "..", "..",
-            "NorvaNo.Uninstaller", "bin", configuration, projectDir);
+            "NorvaNo.Uninstaller", "bin", configuration, targetFramework);
 
         // Prefer the canonical MacBundleLayout resolver; fall through to the dev
         // path if it misses.

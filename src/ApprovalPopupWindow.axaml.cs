@@ -219,20 +219,20 @@ public partial class ApprovalPopupWindow : Window
         else
         {
             // Access-grant path: persist the grant; offer the broader write tier when available.
-            var wsBtn = MakeFilledButton("Whitelist", ApproveBackground);
-            wsBtn.Click += async (_, __) =>
+            var whitelistBtn = MakeFilledButton("Whitelist", ApproveBackground);
+            whitelistBtn.Click += async (_, __) =>
             {
-                wsBtn.IsEnabled = false;
+                whitelistBtn.IsEnabled = false;
                 // "Persist" stores the grant instead of allowing a single use. The write tier adds
                 // "AlwaysAllowWrites" in the fifth argument and leaves the fourth null, which the
                 // exec tiers use for their argv scope.
                 await _poller.ApproveAsync(approvalId, hash, "Persist");
                 RefreshAfterAction();
             };
-            buttonRow.Children.Add(wsBtn);
+            buttonRow.Children.Add(whitelistBtn);
 
-            var offeredShapes = approval.WorkspaceGrantTiers;
-            if (offeredShapes != null && offeredShapes.Contains("always-allow-writes"))
+            var offeredTiers = approval.WorkspaceGrantTiers;
+            if (offeredTiers != null && offeredTiers.Contains("always-allow-writes"))
             {
                 var alwaysBtn = MakeOutlinedButton("Always allow writes here", ApproveBackground);
                 alwaysBtn.Click += async (_, __) =>

@@ -190,7 +190,7 @@ internal static class ControlAppLauncher
         var baseDir = AppContext.BaseDirectory;
         // baseDir ends with a separator, so it is trimmed first; otherwise GetFileName would
         // return an empty string.
-        var currentTfm = Path.GetFileName(baseDir.TrimEnd(Path.DirectorySeparatorChar));     // e.g. "net11.0"
+        var currentTfm = Path.GetFileName(baseDir.TrimEnd(Path.DirectorySeparatorChar));     // e.g. "net10.0"
         var currentConfig = Path.GetFileName(Path.GetDirectoryName(baseDir.TrimEnd(Path.DirectorySeparatorChar)));  // e.g. "Debug" or "Release"
 
         // Development layout: sibling project bin output relative to this dev base directory.

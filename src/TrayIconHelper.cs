@@ -18,7 +18,7 @@ internal static class TrayIconHelper
         canvas.Clear(SKColors.Transparent);
 
         // Shield fill
-        using var shieldBrush = new SKPaint
+        using var shieldPaint = new SKPaint
         {
             Color = SKColor.Parse("#818CF8"),
             IsAntialias = true,
@@ -26,20 +26,20 @@ internal static class TrayIconHelper
         };
         // A hexagonal shield: apex at (16,2), vertical sides at x 4 and 28 from y 11.2 to 19.2,
         // point at (16,29).
-        float cx = 16, topY = 2, ctrlY = 11.2f, midY = 19.2f, botY = 29;
-        float lhx = 4, rhx = 28;
+        float centerX = 16, topY = 2, sideTopY = 11.2f, sideBottomY = 19.2f, bottomY = 29;
+        float leftX = 4, rightX = 28;
 
         using var pathBuilder = new SKPathBuilder();
-        pathBuilder.MoveTo(cx, topY);
-        pathBuilder.LineTo(rhx, ctrlY);
-        pathBuilder.LineTo(rhx, midY);
-        pathBuilder.LineTo(cx, botY);
-        pathBuilder.LineTo(lhx, midY);
-        pathBuilder.LineTo(lhx, ctrlY);
+        pathBuilder.MoveTo(centerX, topY);
+        pathBuilder.LineTo(rightX, sideTopY);
+        pathBuilder.LineTo(rightX, sideBottomY);
+        pathBuilder.LineTo(centerX, bottomY);
+        pathBuilder.LineTo(leftX, sideBottomY);
+        pathBuilder.LineTo(leftX, sideTopY);
         pathBuilder.Close();
         
         using var shieldPath = pathBuilder.Snapshot();
-        canvas.DrawPath(shieldPath, shieldBrush);
+        canvas.DrawPath(shieldPath, shieldPaint);
 
         // Simple white checkmark inside the shield
         using var checkPaint = new SKPaint
